@@ -967,7 +967,7 @@ namespace FrameTuning.Services
         /// <param name="game1">游戏1</param>
         /// <param name="game2">游戏2</param>
         /// <returns>是否为同一个游戏</returns>
-        private bool IsSameGame(GameInfo game1, GameInfo game2)
+        internal bool IsSameGame(GameInfo game1, GameInfo game2)
         {
             if (game1 == null || game2 == null)
                 return false;
