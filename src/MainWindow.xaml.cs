@@ -39,6 +39,8 @@ namespace FrameTuning
         /// return early.
         /// </summary>
         private bool _isInitializing = true; // 添加初始化标志
+        // 快捷键设置文件，与 FrameTuning_Debug.log 同在程序目录
+        private static readonly string HotkeySettingsFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrameTuning_Settings.txt");
         #endregion
 
         #region 构造函数和初始化
@@ -151,7 +153,14 @@ namespace FrameTuning
                 // 直接使用UI选择作为预设配置，不读取NVIDIA Profile Inspector配置
                 
                 FrameMultiplierComboBox.SelectedIndex = 0; // 默认选择2x倍数
-                
+
+                // 读取保存的快捷键，注册在窗口加载后按 GameHotkeyTextBox 进行
+                string savedHotkey = File.Exists(HotkeySettingsFilePath) ? File.ReadAllText(HotkeySettingsFilePath).Trim() : "";
+                if (TryParseHotkey(savedHotkey, out _, out _))
+                {
+                    GameHotkeyTextBox.Text = savedHotkey;
+                    UpdateGlobalHotkey(savedHotkey);
+                }
             }
             catch (Exception)
             {
@@ -905,10 +914,11 @@ namespace FrameTuning
         {
             try
             {
+                File.WriteAllText(HotkeySettingsFilePath, hotkey);
             }
             catch (Exception ex)
             {
-                
+                FileLogService.LogHotkey("保存设置失败", hotkey, ex.Message);
             }
         }
 
