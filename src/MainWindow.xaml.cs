@@ -400,8 +400,16 @@ namespace FrameTuning
                         // Runs on a pool thread. The follow-up work is marshalled back with
                         // Dispatcher.Invoke because the overlay service belongs to the window. If
                         // the cache finishes before _gameOverlayService is assigned, the overlay
-                        // service is not started from here.
-                        await _nvidiaProfileService.InitializeCacheAsync();
+                        // service is not started from here. A failed cache build is logged and
+                        // the overlay service still starts; only built-in profile matching is lost.
+                        try
+                        {
+                            await _nvidiaProfileService.InitializeCacheAsync();
+                        }
+                        catch (Exception ex)
+                        {
+                            FileLogService.LogError("MainWindow", "配置文件缓存初始化失败", ex.Message);
+                        }
 
                         // 在UI线程中继续后续初始化
                         Dispatcher.Invoke(() =>
@@ -416,8 +424,9 @@ namespace FrameTuning
                             }
                         });
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        FileLogService.LogError("MainWindow", "启动游戏覆盖服务失败", ex.Message);
                     }
                 });
 
@@ -795,7 +804,8 @@ namespace FrameTuning
             }
             catch (Exception ex)
             {
-                
+                // The caller must learn that the config was not applied.
+                throw;
             }
         }
         #endregion

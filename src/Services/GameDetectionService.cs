@@ -257,6 +257,8 @@ namespace FrameTuning.Services
                 {
                     return null; // 进程可能已退出
                 }
+                // 每个检测周期都会取一次进程对象，方法结束时释放它持有的句柄
+                using var processScope = process;
 
                 // 快速过滤：使用多层验证机制
                 if (!IsLikelyGameProcess(process))
@@ -687,7 +689,9 @@ namespace FrameTuning.Services
                 {
                     // 解析命令行参数，提取可执行文件路径
                     var executablePath = ParseExecutableFromCommandLine(commandLine);
-                    if (!string.IsNullOrEmpty(executablePath))
+                    // As in GetExecutablePath the path must exist, so a fragment of an unquoted
+                    // path with spaces is not taken as the executable.
+                    if (!string.IsNullOrEmpty(executablePath) && File.Exists(executablePath))
                     {
                         var fileName = Path.GetFileName(executablePath);
                         if (!string.IsNullOrEmpty(fileName))
@@ -782,15 +786,15 @@ namespace FrameTuning.Services
                     IntPtr processParametersPtr = IntPtr.Zero;
                     byte[] pebData = new byte[IntPtr.Size];
                     
-                    // A single pointer-sized value is read at PEB+0x20. Both offsets used here
-                    // belong to the layout matching this process's pointer size.
-                    if (!ReadProcessMemory(hProcess, IntPtr.Add(pbi.PebBaseAddress, 0x20), 
+                    // A single pointer-sized value is read at PEB+0x20 (0x10 with 4-byte
+                    // pointers). Both offsets used here follow this process's pointer size.
+                    if (!ReadProcessMemory(hProcess, IntPtr.Add(pbi.PebBaseAddress, IntPtr.Size == 8 ? 0x20 : 0x10), 
                         pebData, IntPtr.Size, out int bytesRead))
                     {
                         return null;
                     }
 
-                    // ProcessParameters在PEB+0x20位置
+                    // ProcessParameters在PEB+0x20位置（32位为PEB+0x10）
                     processParametersPtr = IntPtr.Size == 8 
                         ? new IntPtr(BitConverter.ToInt64(pebData, 0))
                         : new IntPtr(BitConverter.ToInt32(pebData, 0));
@@ -801,9 +805,9 @@ namespace FrameTuning.Services
                     }
 
                     // 读取RTL_USER_PROCESS_PARAMETERS结构
-                    // CommandLine在RTL_USER_PROCESS_PARAMETERS+0x70位置
+                    // CommandLine在RTL_USER_PROCESS_PARAMETERS+0x70位置（32位为+0x40）
                     byte[] ppData = new byte[Marshal.SizeOf<UNICODE_STRING>()];
-                    if (!ReadProcessMemory(hProcess, IntPtr.Add(processParametersPtr, 0x70), 
+                    if (!ReadProcessMemory(hProcess, IntPtr.Add(processParametersPtr, IntPtr.Size == 8 ? 0x70 : 0x40), 
                         ppData, ppData.Length, out bytesRead))
                     {
                         return null;
@@ -880,8 +884,8 @@ namespace FrameTuning.Services
                 // 处理不带引号的路径
                 int firstSpace = commandLine.IndexOf(' ');
                 // An unquoted path containing spaces is cut at the first space. For example,
-                // C:\Program Files\x.exe yields "C:\Program", which fails the File.Exists check in
-                // GetExecutablePath.
+                // C:\Program Files\x.exe yields "C:\Program", which fails the File.Exists checks in
+                // GetExecutablePath and GetFileNameFromCommandLine.
                 if (firstSpace > 0)
                 {
                     return commandLine.Substring(0, firstSpace);

@@ -559,11 +559,17 @@ namespace FrameTuning.Services
             try
             {
                 // Deleting drops every setting already stored on the profile, not just its
-                // applications. This step is reached only after all the add attempts above have
+                // applications, so only a profile that holds no settings of its own is
+                // recreated. This step is reached only after all the add attempts above have
                 // left the profile with no applications.
-                _drs.DeleteProfile(profileName);
-                Thread.Sleep(100);
-                _drs.CreateProfile(profileName, executableName);
+                var profileApps = new Dictionary<string, string>();
+                if (!_drs.GetSettingsForProfile(profileName, SettingViewMode.Normal, ref profileApps)
+                    .Any(s => s.State == SettingState.UserdefinedSetting || s.State == SettingState.NvidiaSetting))
+                {
+                    _drs.DeleteProfile(profileName);
+                    Thread.Sleep(100);
+                    _drs.CreateProfile(profileName, executableName);
+                }
                 
                 var apps = GetProfileApplications(profileName);
                 if (apps.Count > 0) return true;
@@ -1164,7 +1170,9 @@ namespace FrameTuning.Services
                 string content = System.Text.Encoding.Default.GetString(fileBytes);
                 
                 // 使用正则表达式查找所有配置文件块
-                string profilePattern = @"\sProfile\s""(?<profile>.*?)""(?<scope>.*?Executable.*?)EndProfile";
+                // Neither the name nor the scope may run past its own quotes and EndProfile, so a
+                // profile without executables does not take the next profile's.
+                string profilePattern = @"\sProfile\s""(?<profile>[^""]*)""(?<scope>(?:(?!EndProfile).)*?Executable.*?)EndProfile";
                 var profileMatches = Regex.Matches(content, profilePattern, RegexOptions.Singleline);
                 
                 foreach (Match profileMatch in profileMatches)

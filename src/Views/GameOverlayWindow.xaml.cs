@@ -26,6 +26,7 @@ namespace FrameTuning.Views
         /// </summary>
         private const int WS_EX_NOACTIVATE = 0x08000000;
         private const int WS_EX_TOOLWINDOW = 0x00000080;
+        private const int SW_HIDE = 0;
         private const int SW_SHOWNOACTIVATE = 4;
         private const uint SWP_NOMOVE = 0x0002;
         private const uint SWP_NOSIZE = 0x0001;
@@ -250,9 +251,11 @@ namespace FrameTuning.Views
         /// </summary>
         public void ForceHide()
         {
-            // Plain WPF Hide; the style bits set by ShowWithoutActivation stay on the HWND for the
-            // next show.
+            // ShowWithoutActivation shows the HWND through Win32 while WPF still counts the window
+            // as hidden, so WPF's Hide alone would change nothing; the HWND is hidden through
+            // Win32 too. The style bits set by ShowWithoutActivation stay for the next show.
             this.Hide();
+            ShowWindow(new WindowInteropHelper(this).Handle, SW_HIDE);
         }
         
         /// <summary>
@@ -270,6 +273,7 @@ namespace FrameTuning.Views
                     if (BuiltinProfileText != null)
                     {
                         BuiltinProfileText.Foreground = new SolidColorBrush(Color.FromRgb(33, 150, 243));
+                        BuiltinProfileText.Text = "NVIDIA 内置";
                     }
                 }
                 else
@@ -285,8 +289,10 @@ namespace FrameTuning.Views
                 {
                     // Has modifications - show checkbox and checked
                     UserModifiedIcon.Visibility = Visibility.Visible;
+                    UserModifiedIcon.Foreground = new SolidColorBrush(Color.FromRgb(255, 152, 0)); // Orange check
                     UserModifiedCheckbox.BorderBrush = new SolidColorBrush(Color.FromRgb(255, 152, 0)); // Orange border
                     UserModifiedText.Foreground = new SolidColorBrush(Color.FromRgb(255, 152, 0)); // Orange text
+                    UserModifiedText.Text = "已修改";
                 }
                 else
                 {
@@ -294,6 +300,7 @@ namespace FrameTuning.Views
                     UserModifiedIcon.Visibility = Visibility.Collapsed;
                     UserModifiedCheckbox.BorderBrush = new SolidColorBrush(Color.FromRgb(170, 170, 170)); // Gray border
                     UserModifiedText.Foreground = new SolidColorBrush(Color.FromRgb(170, 170, 170)); // Gray text
+                    UserModifiedText.Text = "未修改";
                 }
             }
         }

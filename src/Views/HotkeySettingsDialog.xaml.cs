@@ -77,17 +77,21 @@ namespace FrameTuning.Views
             bool ctrlPressed = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
             bool altPressed = Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt);
             
+            // 获取按键（考虑 Alt 组合键情况）
+            var key = e.Key;
+            // With Alt held WPF reports Key.System and puts the real key in SystemKey, so an Alt
+            // press itself arrives as Key.System with SystemKey LeftAlt or RightAlt.
+            if (key == Key.System)
+            {
+                key = e.SystemKey;
+            }
+            // 单独的修饰键不算无效按键，等待后面的字母键
+            bool isModifierKey = key == Key.LeftCtrl || key == Key.RightCtrl || 
+                key == Key.LeftAlt || key == Key.RightAlt;
+
             // 必须同时按下 Ctrl 和 Alt
             if (ctrlPressed && altPressed)
             {
-                // 获取按键（考虑 Alt 组合键情况）
-                var key = e.Key;
-                // With Alt held WPF reports Key.System and puts the real key in SystemKey.
-                if (key == Key.System)
-                {
-                    key = e.SystemKey;
-                }
-
                 // 只允许英文字母键
                 if (IsValidLetterKey(key))
                 {
@@ -98,7 +102,7 @@ namespace FrameTuning.Views
                     NewHotkeyTextBox.Foreground = new SolidColorBrush(Colors.White); // 白色正常文字
                     ValidateHotkey(_newHotkey);
                 }
-                else
+                else if (!isModifierKey)
                 {
                     ShowInvalidKeyMessage();
                 }
@@ -106,8 +110,7 @@ namespace FrameTuning.Views
             else
             {
                 // 如果没有同时按下 Ctrl 和 Alt，显示提示（排除单独的修饰键）
-                if (e.Key != Key.LeftCtrl && e.Key != Key.RightCtrl && 
-                    e.Key != Key.LeftAlt && e.Key != Key.RightAlt)
+                if (!isModifierKey)
                 {
                     ShowInvalidKeyMessage();
                 }

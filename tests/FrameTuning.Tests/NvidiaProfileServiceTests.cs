@@ -95,6 +95,22 @@ namespace FrameTuning.Tests
         }
 
         [Fact]
+        public void CreateProfile_ExistingProfileWhoseApplicationCannotBeAdded_KeepsItsSettings()
+        {
+            // held.exe 与 held 已属于另一个配置文件，驱动拒绝把它们（忽略大小写）再加入别的配置文件
+            _service.CreateProfile("HolderProfile", "held.exe");
+            _service.AddApplicationToProfile("HolderProfile", "held");
+            _service.CreateProfile("KeeperProfile", null);
+            _service.WriteProfileConfig("KeeperProfile", new NvidiaProfileService.FrameTuningConfig { DlssFrameGenerationEnabled = true });
+
+            _service.CreateProfile("KeeperProfile", "held.exe");
+
+            Assert.True(_service.ProfileExists("KeeperProfile"));
+            Assert.True(_service.ReadProfileConfig("KeeperProfile").DlssFrameGenerationEnabled);
+            Assert.Empty(_service.GetProfileApplications("KeeperProfile"));
+        }
+
+        [Fact]
         public void MissingProfile_ReadsDefaultsAndRejectsApplications()
         {
             var config = _service.ReadProfileConfig("NoSuchProfile");
