@@ -433,7 +433,7 @@ namespace FrameTuning
                 // 硬件兼容性检测
                 CheckHardwareCompatibility();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
                 // Every later consumer checks this field for null, so a failed construction leaves
@@ -462,7 +462,7 @@ namespace FrameTuning
                 // 游戏覆盖服务初始化完成，等待NVIDIA服务初始化完成后再启动
               
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
                 _gameOverlayService = null;
@@ -478,7 +478,7 @@ namespace FrameTuning
             {
                 InitializeGlobalHotkeyService();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -501,7 +501,7 @@ namespace FrameTuning
                     
                 };
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
                 _globalHotkeyService = null;
@@ -534,7 +534,7 @@ namespace FrameTuning
 
                 RegisterHotkeyWithHandle(windowHandle);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -557,7 +557,7 @@ namespace FrameTuning
                     
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -608,7 +608,7 @@ namespace FrameTuning
                     HandleHotkeyAction();
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -675,7 +675,7 @@ namespace FrameTuning
                     _gameOverlayService.ForceRefreshOverlay();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -741,7 +741,7 @@ namespace FrameTuning
 
                 return config;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
                 return config; // 返回默认配置
@@ -786,7 +786,7 @@ namespace FrameTuning
                         _nvidiaProfileService.AddApplicationToProfile(profileName, executableName);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     
                     // 尝试使用传统方法作为备选
@@ -794,7 +794,7 @@ namespace FrameTuning
                     {
                         _nvidiaProfileService.AddApplicationToProfile(profileName, executableName);
                     }
-                    catch (Exception ex2)
+                    catch (Exception)
                     {
                         
                     }
@@ -802,7 +802,7 @@ namespace FrameTuning
 
                 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // The caller must learn that the config was not applied.
                 throw;
@@ -845,7 +845,7 @@ namespace FrameTuning
                     {
                         var applications = _nvidiaProfileService.GetProfileApplications(profile);
                     }
-                    catch (Exception profileEx)
+                    catch (Exception)
                     {
                         
                     }
@@ -855,7 +855,7 @@ namespace FrameTuning
                 // profiles don't change the result.
                 return userProfiles.Count > 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
                 return false;
@@ -875,7 +875,7 @@ namespace FrameTuning
                 // 使用原有NVIDIA Inspector的API
                 return DrsServiceLocator.SettingService.GetProfileNames(ref baseProfileName);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
                 return new List<string>();
@@ -905,13 +905,13 @@ namespace FrameTuning
                         int totalProfiles = initialProfiles.Count(p => !p.Equals(baseProfileName, StringComparison.OrdinalIgnoreCase) &&
                                                                        !p.Contains("_GLOBAL_DRIVER_PROFILE"));
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                        
                     }
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -968,7 +968,7 @@ namespace FrameTuning
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1032,7 +1032,7 @@ namespace FrameTuning
                 // 启动状态更新定时器
                 StartStatusUpdateTimer();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1075,7 +1075,7 @@ namespace FrameTuning
 
                 InitializeRegistryGameScannerInternal();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1110,7 +1110,7 @@ namespace FrameTuning
 
                         await _registryGameScanner.InitializeAsync();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         
                         Dispatcher.Invoke(() =>
@@ -1121,7 +1121,7 @@ namespace FrameTuning
                     }
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1141,7 +1141,7 @@ namespace FrameTuning
                 _statusUpdateTimer.Tick += StatusUpdateTimer_Tick;
                 _statusUpdateTimer.Start();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1181,7 +1181,7 @@ namespace FrameTuning
                     
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1215,7 +1215,7 @@ namespace FrameTuning
                 if (MappingCountText != null)
                     MappingCountText.Text = $"映射: {mappingCount} 个进程";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1323,7 +1323,7 @@ namespace FrameTuning
                     });
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1353,7 +1353,7 @@ namespace FrameTuning
                     
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1392,7 +1392,7 @@ namespace FrameTuning
                     
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1423,7 +1423,7 @@ namespace FrameTuning
                     
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1454,7 +1454,7 @@ namespace FrameTuning
                     
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
