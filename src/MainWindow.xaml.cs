@@ -665,8 +665,7 @@ namespace FrameTuning
                 System.Threading.Thread.Sleep(200); // 等待配置生效
                 // This re-read happens after a 200 ms pause that blocks the UI thread, because
                 // this method runs inside Dispatcher.Invoke.
-                var verifyConfig = _nvidiaProfileService.ReadProfileConfig(gameProfile);
-                bool actualState = verifyConfig.DlssFrameGenerationEnabled;
+                _nvidiaProfileService.ReadProfileConfig(gameProfile);
 
                 // 强制刷新覆盖窗口显示
                 if (_gameOverlayService != null)
@@ -731,8 +730,7 @@ namespace FrameTuning
                 config.DlssFrameGenerationEnabled = true; // 强制启用，因为DLSS帧生成现在永远为开
 
                 // 从倍数下拉框获取帧倍数
-                var frameMultiplier = GetCurrentFrameMultiplier();
-                config.DlssFrameGenerationMultiFrameCount = frameMultiplier;
+                config.DlssFrameGenerationMultiFrameCount = GetCurrentFrameMultiplier();
 
                 
 

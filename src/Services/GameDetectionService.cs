@@ -283,7 +283,7 @@ namespace FrameTuning.Services
                 // 判断是否为全屏窗口
                 bool isFullscreen = IsZoomed(foregroundWindow) || IsFullscreenWindow(windowRect);
 
-                var gameInfo = new GameInfo
+                return new GameInfo
                 {
                     ProcessName = process.ProcessName,
                     ExecutableName = GetOriginalExecutableName(process, processId),  // 使用获取到的原始文件名
@@ -293,8 +293,6 @@ namespace FrameTuning.Services
                     IsFullscreen = isFullscreen,
                     WindowRect = windowRect
                 };
-
-                return gameInfo;
             }
             catch (Exception)
             {
@@ -616,18 +614,7 @@ namespace FrameTuning.Services
                     return false;
 
                 // 检查是否是已知游戏进程
-                if (_registryGameScanner.IsKnownGameProcess(processName))
-                {
-                    // 尝试获取简化版配置
-                    var profile = _registryGameScanner.GetProfileForProcess(processName);
-                    
-                    // 获取游戏信息
-                    var gameInfo = _registryGameScanner.GetGameInfoForProcess(processName);
-                    
-                    return true;
-                }
-
-                return false;
+                return _registryGameScanner.IsKnownGameProcess(processName);
             }
             catch (Exception)
             {

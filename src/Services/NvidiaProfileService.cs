@@ -617,7 +617,7 @@ namespace FrameTuning.Services
             try
             {
                 // 重新读取配置确认设置生效
-                var config = ReadProfileConfig(profileName);
+                ReadProfileConfig(profileName);
                 
                 // 等待DLL重新检测（200ms延迟）
                 Thread.Sleep(200);
@@ -688,9 +688,7 @@ namespace FrameTuning.Services
                 }
 
                 // isPredefined字段：1表示内建配置文件，0表示用户自定义配置文件
-                bool isPredefined = profileInfo.Value.isPredefined == 1;
-                
-                return isPredefined;
+                return profileInfo.Value.isPredefined == 1;
             }
             catch (Exception)
             {
@@ -735,10 +733,7 @@ namespace FrameTuning.Services
                     }
                 }
                 
-                bool hasModifications = modifiedSettingsCount > 0;
-                
-                
-                return hasModifications;
+                return modifiedSettingsCount > 0;
             }
             catch (Exception)
             {
@@ -856,8 +851,7 @@ namespace FrameTuning.Services
                             if (profiles.Count > 0)
                             {
                                 // 返回第一个匹配的配置文件
-                                string foundProfile = profiles[0];
-                                return foundProfile;
+                                return profiles[0];
                             }
                         }
                     }
@@ -1292,7 +1286,7 @@ namespace FrameTuning.Services
                                     {
                                         _executableToProfileCache[searchPattern] = profileName;
                                     }
-                                };
+                                }
                             }
                         }
                     }

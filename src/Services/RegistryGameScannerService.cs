@@ -211,11 +211,6 @@ namespace FrameTuning.Services
             return GetGameInfoForProcess(processName) != null;
         }
 
-        public string GetProfileForProcess(string processName)
-        {
-            return GetGameInfoForProcess(processName)?.MatchedProfile;
-        }
-
         public GameEntry GetGameInfoForProcess(string processName)
         {
             if (string.IsNullOrEmpty(processName))
