@@ -954,12 +954,12 @@ namespace FrameTuning
                         // global hotkey until the next successful registration.
                         _globalHotkeyService.UnregisterHotkey();
 
-                        if (TryParseHotkeyToModifierKeys(hotkey, out var modifierKeys, out var key2))
+                        if (TryParseHotkeyToModifierKeys(hotkey, out var modifierKeys, out var formsKey))
                         {
                             var windowHandle = new WindowInteropHelper(this).Handle;
                             if (windowHandle != IntPtr.Zero)
                             {
-                                _globalHotkeyService.RegisterHotkey(windowHandle, modifierKeys, key2);
+                                _globalHotkeyService.RegisterHotkey(windowHandle, modifierKeys, formsKey);
                                 
                             }
                         }
@@ -988,12 +988,12 @@ namespace FrameTuning
                     var keyChar = hotkey[9];
                     if (keyChar >= 'A' && keyChar <= 'Z')
                     {
-                        // Win32 modifier flags: MOD_ALT is 1 and MOD_CONTROL is 2, so 3 means
-                        // both.
-                        modifiers = 3; // Alt + Ctrl
-                        // Virtual-key codes for letters equal their uppercase ASCII codes. For
-                        // example, 'N' gives 13 + 0x41 = 0x4E.
-                        key = (uint)(keyChar - 'A' + 0x41); // 转换为虚拟键码
+                        // Win32 modifier flags: ModifierKeys.Alt is MOD_ALT (1) and
+                        // ModifierKeys.Control is MOD_CONTROL (2), so both give 3.
+                        modifiers = (uint)(ModifierKeys.Alt | ModifierKeys.Control); // Alt + Ctrl
+                        // Virtual-key codes for letters run on from Keys.A (0x41). For example,
+                        // 'N' gives 0x41 + 13 = 0x4E.
+                        key = (uint)(System.Windows.Forms.Keys.A + (keyChar - 'A')); // 转换为虚拟键码
                         return true;
                     }
                 }
