@@ -38,7 +38,7 @@ namespace FrameTuning
         /// there fires FrameMultiplierComboBox_SelectionChanged, and this flag makes that handler
         /// return early.
         /// </summary>
-        private bool _isInitializing = true; // 添加初始化标志
+        private bool _isInitializing = true;
         // 快捷键设置文件，与 FrameTuning_Debug.log 同在程序目录
         private static readonly string HotkeySettingsFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrameTuning_Settings.txt");
         #endregion

@@ -371,7 +371,7 @@ namespace FrameTuning.Services
             }
             
             // 第二层：系统进程黑名单
-            var systemPrefixes = new[]
+            var systemKeywords = new[]
             {
                 // Windows核心系统进程
                 "explorer", "dwm", "winlogon", "csrss", "smss", "wininit", 
@@ -395,11 +395,11 @@ namespace FrameTuning.Services
             };
             
             // 按名称包含关系匹配系统进程
-            foreach (var prefix in systemPrefixes)
+            foreach (var keyword in systemKeywords)
             {
-                // This is a substring test, not a prefix test. For example, "mycodegame" is
-                // excluded by "code", and any name containing "amd" is excluded.
-                if (processName.Contains(prefix))
+                // This is a substring test. For example, "mycodegame" is excluded by "code", and
+                // any name containing "amd" is excluded.
+                if (processName.Contains(keyword))
                     return true;
             }
 
@@ -537,16 +537,16 @@ namespace FrameTuning.Services
                         return true;
                 }
                 
-                // 常见游戏引擎前缀
-                var enginePrefixes = new[]
+                // 常见游戏引擎名称
+                var engineNames = new[]
                 {
                     "unreal", "unity", "source", "cryengine", "frostbite", 
                     "anvil", "creation"
                 };
                 
-                foreach (var prefix in enginePrefixes)
+                foreach (var engineName in engineNames)
                 {
-                    if (process.Contains(prefix) || exe.Contains(prefix))
+                    if (process.Contains(engineName) || exe.Contains(engineName))
                         return true;
                 }
                 

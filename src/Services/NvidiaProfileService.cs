@@ -960,7 +960,7 @@ namespace FrameTuning.Services
         }
         
         /// <summary>
-        /// 准备搜索模式集合 - 增强版，支持更多格式变体
+        /// 准备搜索模式集合，支持多种格式变体
         /// </summary>
         private List<string> PrepareSearchPatterns(string executableName)
         {
