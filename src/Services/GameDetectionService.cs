@@ -181,14 +181,10 @@ namespace FrameTuning.Services
         /// <returns>异步任务</returns>
         private async Task MonitorGamesAsync(CancellationToken cancellationToken)
         {
-            int cycleCount = 0;
-            
             while (!cancellationToken.IsCancellationRequested)
             {
                 try
                 {
-                    cycleCount++;
-                    
                     // The loop runs on a thread-pool thread, so both events are raised off the UI
                     // thread and UI handlers must marshal to the dispatcher.
                     var detectedGame = DetectCurrentGame();
